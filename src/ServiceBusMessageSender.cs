@@ -83,13 +83,11 @@ namespace MessageHandler.Runtime.AtomicProcessing
         internal ServiceBusMessage ToServiceBusMessage(ReadOnlyMemory<byte> body, IDictionary<string, string> headers, string partitionKey, string transactionPartitionKey)
         {
             var message = new ServiceBusMessage(body);
+            message.PartitionKey = partitionKey;
+            message.TransactionPartitionKey = transactionPartitionKey;
 
-            // The keys are set inside the loop, so a message with no headers keeps null partition
-            // keys even inside a context.
             foreach (var header in headers)
             {
-                message.PartitionKey = partitionKey;
-                message.TransactionPartitionKey = transactionPartitionKey;
                 message.ApplicationProperties.Add(header.Key, header.Value);
             }
 
