@@ -6,12 +6,12 @@ using System.Threading.Tasks;
 namespace MessageHandler.Runtime.AtomicProcessing
 {
     /// <summary>
-    /// Caches one ServiceBusMessageSender per destination hash, so every destination gets its own
+    /// Caches one ServiceBusMessageSender per destination, so every destination gets its own
     /// client and sender pool, created once.
     /// </summary>
     internal class QueueSender : ISendMessagesTo<QueueDestination>
     {
-        private readonly ThreadSafeConcurrentDictionary<int, ServiceBusMessageSender> _senders = new ThreadSafeConcurrentDictionary<int, ServiceBusMessageSender>();
+        private readonly ThreadSafeConcurrentDictionary<QueueDestination, ServiceBusMessageSender> _senders = new ThreadSafeConcurrentDictionary<QueueDestination, ServiceBusMessageSender>();
 
         public async Task SendAsync(IDestination destination, IEnumerable<RoutingOperation> routingOperations, AtomicContext AtomicContext)
         {
@@ -22,10 +22,8 @@ namespace MessageHandler.Runtime.AtomicProcessing
                 return;
             }
 
-            var hashCode = typedDestination.GetHashCode();
-
-            // Keyed by hash code alone, so two destinations with equal hashes share one sender.
-            var sender = _senders.GetOrAdd(hashCode, h => new ServiceBusMessageSender(typedDestination.Path, typedDestination.Connectionstring));
+            // Keyed by the destination itself, so only equal destinations share one sender.
+            var sender = _senders.GetOrAdd(typedDestination, d => new ServiceBusMessageSender(d.Path, d.Connectionstring));
 
             await sender.SendAsync(routingOperations, AtomicContext).ConfigureAwait(false);
         }

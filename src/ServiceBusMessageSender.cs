@@ -47,13 +47,14 @@ namespace MessageHandler.Runtime.AtomicProcessing
                 if (sender != null)
                 {
                     // The scope must be open when SendMessagesAsync is called, so the send enlists
-                    // in the transaction; completing it does not await the send.
+                    // in the transaction; completing it does not await the send. The sender is
+                    // disposed once the send is done, so its link is closed.
                     using (var scope = (transaction as Transaction).ToScope())
                     {
                         var pendingTasks = sender.SendMessagesAsync(array);
                         scope.Complete();
 #pragma warning disable CS8603, CS8619 // Possible null reference return
-                        return pendingTasks;
+                        return pendingTasks.ContinueWith(async t => { await sender.DisposeAsync(); await t; }).Unwrap();
 #pragma warning restore CS8603 // Possible null reference return
                     }
                 }
@@ -61,10 +62,9 @@ namespace MessageHandler.Runtime.AtomicProcessing
                 // Any other client, or none, falls back to the pool.
                 sender = _pool.Get();
 
-                var task = sender.SendMessagesAsync(array);
-
                 using (var scope = (transaction as Transaction).ToScope())
                 {
+                    var task = sender.SendMessagesAsync(array);
                     scope.Complete();
 #pragma warning disable CS8603 // Possible null reference return
                     return task;

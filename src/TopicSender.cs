@@ -7,11 +7,11 @@ namespace MessageHandler.Runtime.AtomicProcessing
 {
     /// <summary>
     /// Mirrors QueueSender for topics: it keeps one cached ServiceBusMessageSender per destination
-    /// hash and ignores destinations that are not topics.
+    /// and ignores destinations that are not topics.
     /// </summary>
     internal class TopicSender : ISendMessagesTo<TopicDestination>
     {
-        private readonly ThreadSafeConcurrentDictionary<int, ServiceBusMessageSender> _senders = new ThreadSafeConcurrentDictionary<int, ServiceBusMessageSender>();
+        private readonly ThreadSafeConcurrentDictionary<TopicDestination, ServiceBusMessageSender> _senders = new ThreadSafeConcurrentDictionary<TopicDestination, ServiceBusMessageSender>();
 
         public async Task SendAsync(IDestination destination, IEnumerable<RoutingOperation> routingOperations, AtomicContext AtomicContext)
         {
@@ -21,11 +21,9 @@ namespace MessageHandler.Runtime.AtomicProcessing
                 return;
             }
 
-            // Senders are keyed only by this hash, so colliding destinations would share one
-            // sender and send to the first path.
-            var hashCode = typedDestination.GetHashCode();
-
-            var sender = _senders.GetOrAdd(hashCode, h => new ServiceBusMessageSender(typedDestination.Path, typedDestination.Connectionstring));
+            // Senders are keyed by the destination itself, so destinations with the same hash
+            // but another path keep their own senders.
+            var sender = _senders.GetOrAdd(typedDestination, d => new ServiceBusMessageSender(d.Path, d.Connectionstring));
 
             await sender.SendAsync(routingOperations, AtomicContext).ConfigureAwait(false);
 

@@ -2,7 +2,7 @@
 // on localhost that the Azure SDK reaches through its development-emulator connection string. It
 // answers the SDK's claims-based security requests, takes messages on sender links (batches
 // unpacked) and keeps them in memory per entity path, and runs transactions on a coordinator link.
-// Nothing receives from it.
+// It counts the sender links still open per entity path. Nothing receives from it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,6 +21,7 @@ namespace Stubs
         private readonly ContainerHost _host;
         private readonly Dictionary<string, List<Message>> _entities = new Dictionary<string, List<Message>>();
         private readonly Dictionary<string, List<(string Path, Message Message)>> _transactions = new Dictionary<string, List<(string, Message)>>();
+        private readonly List<Target> _openLinks = new List<Target>();
         private int _lastTransaction;
 
         public ServiceBusNamespace(int port)
@@ -42,6 +43,12 @@ namespace Stubs
                 return _entities.TryGetValue(path, out var messages) ? messages.ToList() : new List<Message>();
         }
 
+        public int OpenLinks(string path)
+        {
+            lock (_openLinks)
+                return _openLinks.Count(target => target.Address.TrimStart('/') == path);
+        }
+
         int IRequestProcessor.Credit => 100;
 
         void IRequestProcessor.Process(RequestContext requestContext)
@@ -52,6 +59,12 @@ namespace Stubs
         void ILinkProcessor.Process(AttachContext attachContext)
         {
             attachContext.Attach.MaxMessageSize = 256 * 1024;
+            if (attachContext.Attach.Target is Target target)
+            {
+                lock (_openLinks)
+                    _openLinks.Add(target);
+                attachContext.Link.AddClosedCallback((link, error) => { lock (_openLinks) _openLinks.Remove(target); });
+            }
             attachContext.Link.InitializeReceiver(100, OnMessage, attachContext.Attach.Target);
             attachContext.Link.CompleteAttach(attachContext.Attach, null);
         }

@@ -96,15 +96,17 @@ namespace MessageHandler.Runtime.AtomicProcessing.Tests
             Assert.All(messages, m => Assert.Equal("tenant", Annotation(m, "x-opt-partition-key")));
             Assert.All(messages, m => Assert.Equal("via", Annotation(m, "x-opt-via-partition-key")));
             Assert.Empty(_serviceBus.Namespace.Messages("atomic-rolled-back"));
+            Assert.Equal(0, _serviceBus.Namespace.OpenLinks("atomic-committed"));
         }
 
         [Fact]
-        public async Task AContextWithAPartitionKeyAloneSendsThroughThePool()
+        public async Task AContextWithAPartitionKeyAloneSendsThroughThePoolOutsideTheAmbientTransaction()
         {
             var services = new ServiceCollection();
             var destination = new RoutingConfiguration(new RuntimeConfiguration(services)).Queue("keyed-queue", _serviceBus.ConnectionString);
 
-            await Resolve<QueueDestination>(services).SendAsync(destination, new[] { Operation("keyed", "a") }, new AtomicContext { Items = { ["partitionKey"] = "tenant" } });
+            using (new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
+                await Resolve<QueueDestination>(services).SendAsync(destination, new[] { Operation("keyed", "a") }, new AtomicContext { Items = { ["partitionKey"] = "tenant" } });
 
             Assert.Equal("tenant", Annotation(Assert.Single(_serviceBus.Namespace.Messages("keyed-queue")), "x-opt-partition-key"));
         }
