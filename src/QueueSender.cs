@@ -13,7 +13,7 @@ namespace MessageHandler.Runtime.AtomicProcessing
     {
         private readonly ThreadSafeConcurrentDictionary<QueueDestination, ServiceBusMessageSender> _senders = new ThreadSafeConcurrentDictionary<QueueDestination, ServiceBusMessageSender>();
 
-        public async Task SendAsync(IDestination destination, IEnumerable<RoutingOperation> routingOperations, AtomicContext AtomicContext)
+        public async Task SendAsync(IDestination destination, IEnumerable<RoutingOperation> routingOperations, AtomicContext atomicContext)
         {
 
             // Destinations of any other type are ignored without error.
@@ -25,7 +25,7 @@ namespace MessageHandler.Runtime.AtomicProcessing
             // Keyed by the destination itself, so only equal destinations share one sender.
             var sender = _senders.GetOrAdd(typedDestination, d => new ServiceBusMessageSender(d.Path, d.Connectionstring));
 
-            await sender.SendAsync(routingOperations, AtomicContext).ConfigureAwait(false);
+            await sender.SendAsync(routingOperations, atomicContext).ConfigureAwait(false);
         }
     }
 }

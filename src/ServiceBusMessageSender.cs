@@ -27,16 +27,16 @@ namespace MessageHandler.Runtime.AtomicProcessing
             _pool = new CircularPool<ServiceBusSender>(Environment.ProcessorCount, () => client.CreateSender(path), o => !o.IsClosed);
         }
 
-        internal Task SendAsync(IEnumerable<RoutingOperation> messages, AtomicContext AtomicContext)
+        internal Task SendAsync(IEnumerable<RoutingOperation> messages, AtomicContext atomicContext)
         {
-            if (AtomicContext != null)
+            if (atomicContext != null)
             {
                 // Missing items leave these variables null: no client means the pooled path is
                 // taken, and no transaction means the send runs under a suppressed scope.
-                AtomicContext.Items.TryGetValue("client", out var client);
-                AtomicContext.Items.TryGetValue("partitionKey", out var partitionKey);
-                AtomicContext.Items.TryGetValue("transactionPartitionKey", out var transactionPartitionKey);
-                AtomicContext.Items.TryGetValue("transaction", out var transaction);
+                atomicContext.Items.TryGetValue("client", out var client);
+                atomicContext.Items.TryGetValue("partitionKey", out var partitionKey);
+                atomicContext.Items.TryGetValue("transactionPartitionKey", out var transactionPartitionKey);
+                atomicContext.Items.TryGetValue("transaction", out var transaction);
                 var array = messages.Select(m => ToServiceBusMessage(m.Message.Body, m.Headers, partitionKey as string, transactionPartitionKey as string)).ToArray();
 
                 // A client from the context is reused only when its namespace appears in this

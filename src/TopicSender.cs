@@ -13,7 +13,7 @@ namespace MessageHandler.Runtime.AtomicProcessing
     {
         private readonly ThreadSafeConcurrentDictionary<TopicDestination, ServiceBusMessageSender> _senders = new ThreadSafeConcurrentDictionary<TopicDestination, ServiceBusMessageSender>();
 
-        public async Task SendAsync(IDestination destination, IEnumerable<RoutingOperation> routingOperations, AtomicContext AtomicContext)
+        public async Task SendAsync(IDestination destination, IEnumerable<RoutingOperation> routingOperations, AtomicContext atomicContext)
         {
 
             if (destination is not TopicDestination typedDestination)
@@ -25,7 +25,7 @@ namespace MessageHandler.Runtime.AtomicProcessing
             // but another path keep their own senders.
             var sender = _senders.GetOrAdd(typedDestination, d => new ServiceBusMessageSender(d.Path, d.Connectionstring));
 
-            await sender.SendAsync(routingOperations, AtomicContext).ConfigureAwait(false);
+            await sender.SendAsync(routingOperations, atomicContext).ConfigureAwait(false);
 
         }
     }
