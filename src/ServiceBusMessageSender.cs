@@ -37,7 +37,7 @@ namespace MessageHandler.Runtime.AtomicProcessing
                 atomicContext.Items.TryGetValue("partitionKey", out var partitionKey);
                 atomicContext.Items.TryGetValue("transactionPartitionKey", out var transactionPartitionKey);
                 atomicContext.Items.TryGetValue("transaction", out var transaction);
-                var array = messages.Select(m => ToServiceBusMessage(m.Message.Body, m.Headers, partitionKey as string, transactionPartitionKey as string)).ToArray();
+                var serviceBusMessages = messages.Select(m => ToServiceBusMessage(m.Message.Body, m.Headers, partitionKey as string, transactionPartitionKey as string)).ToArray();
 
                 // A client from the context is reused only when its namespace appears in this
                 // destination's connection string; that keeps the send on the same connection as
@@ -51,10 +51,10 @@ namespace MessageHandler.Runtime.AtomicProcessing
                     // disposed once the send is done, so its link is closed.
                     using (var scope = (transaction as Transaction).ToScope())
                     {
-                        var pendingTasks = sender.SendMessagesAsync(array);
+                        var task = sender.SendMessagesAsync(serviceBusMessages);
                         scope.Complete();
 #pragma warning disable CS8603, CS8619 // Possible null reference return
-                        return pendingTasks.ContinueWith(async t => { await sender.DisposeAsync(); await t; }).Unwrap();
+                        return task.ContinueWith(async t => { await sender.DisposeAsync(); await t; }).Unwrap();
 #pragma warning restore CS8603 // Possible null reference return
                     }
                 }
@@ -64,7 +64,7 @@ namespace MessageHandler.Runtime.AtomicProcessing
 
                 using (var scope = (transaction as Transaction).ToScope())
                 {
-                    var task = sender.SendMessagesAsync(array);
+                    var task = sender.SendMessagesAsync(serviceBusMessages);
                     scope.Complete();
 #pragma warning disable CS8603 // Possible null reference return
                     return task;
@@ -75,9 +75,7 @@ namespace MessageHandler.Runtime.AtomicProcessing
 
 
             // Without a context, messages carry no partition keys and no transaction.
-            var array2 = messages.Select(m => ToServiceBusMessage(m.Message.Body, m.Headers, null, null)).ToArray();
-
-            return _pool.Get().SendMessagesAsync(array2);
+            return _pool.Get().SendMessagesAsync(messages.Select(m => ToServiceBusMessage(m.Message.Body, m.Headers, null, null)).ToArray());
         }
 
         internal ServiceBusMessage ToServiceBusMessage(ReadOnlyMemory<byte> body, IDictionary<string, string> headers, string partitionKey, string transactionPartitionKey)
