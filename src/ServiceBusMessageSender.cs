@@ -53,9 +53,7 @@ namespace MessageHandler.Runtime.AtomicProcessing
                     {
                         var task = sender.SendMessagesAsync(serviceBusMessages);
                         scope.Complete();
-#pragma warning disable CS8603, CS8619 // Possible null reference return
                         return task.ContinueWith(async t => { await sender.DisposeAsync(); await t; }).Unwrap();
-#pragma warning restore CS8603 // Possible null reference return
                     }
                 }
 
@@ -66,9 +64,7 @@ namespace MessageHandler.Runtime.AtomicProcessing
                 {
                     var task = sender.SendMessagesAsync(serviceBusMessages);
                     scope.Complete();
-#pragma warning disable CS8603 // Possible null reference return
                     return task;
-#pragma warning restore CS8603 // Possible null reference return
                 }
             }
 
